@@ -79,6 +79,8 @@ namespace ReactorNoiseControl
             // The same player is added again on every post of the loop, so duplicates are
             // possible; Stop and the volume call are simply repeated for them.
             try { Players.Add(player); } catch { }
+            // A player tracked after the last apply pass gets the volume on the next one.
+            VolumeDirty = true;
         }
 
         internal static void StopTrackedPlayers()
@@ -201,7 +203,7 @@ namespace ReactorNoiseControl
                         ReactorNoiseControlPlugin.LogSource.LogWarning("[ReactorNoiseControl] TotalVolume is ignored while InterceptMute=true; set InterceptMute=false first.");
                     }
                     if (!mute) m_warnedIgnoredVolume = false;
-                    // Reapplied only on a change of percent or listener, not every 0.2 seconds;
+                    // Reapplied only on a change of percent, listener or tracked players, not every 0.2 seconds;
                     // m_lastAppliedPercent starts at -1 so the first pass always applies.
                     if (percent != m_lastAppliedPercent || ReactorNoiseControlState.VolumeDirty)
                     {
