@@ -76,9 +76,8 @@ namespace ReactorNoiseControl
             // Only the power loop is tracked, since it is the looping sound whose volume and stop
             // state are controlled later; transitions are one-shot and only blocked.
             if (player == null || !IsPowerLoop(eventID)) return;
-            // The same player is added again on every post of the loop, so duplicates are
-            // possible; Stop and the volume call are simply repeated for them.
-            try { Players.Add(player); } catch { }
+            // The same player posts the loop again and again, so it is added only once.
+            try { if (!Players.Contains(player)) Players.Add(player); } catch { }
             // A player tracked after the last apply pass gets the volume on the next one.
             VolumeDirty = true;
         }
@@ -168,6 +167,9 @@ namespace ReactorNoiseControl
                     m_nextConfigCheck = Time.unscaledTime + 1f;
                     CheckConfigReload();
                 }
+                // Disabled, nothing is stopped or set; the reload check above still runs, and the
+                // mute edge is seen anew once enabled again.
+                if (!ReactorNoiseControlPlugin.CfgEnabled.Value) { m_lastMute = false; return; }
                 var mute = ReactorNoiseControlPlugin.CfgInterceptMute.Value;
                 // Only the off-to-on edge stops playing loops; loops started before mute was
                 // enabled would otherwise keep sounding, since the prefixes block only new posts.

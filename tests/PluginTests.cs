@@ -89,6 +89,14 @@ public class PluginTests
         Configure("true", "true", "100");
         Assert.False(Plays(PowerLoop));
         Assert.Contains("[ReactorNoiseControl] intercept mute ON", s_output.ToString());
+
+        // Disabled, turning mute on stops nothing; enabling again does.
+        Configure("false", "false", "100");
+        player.Post(PowerLoop, true);
+        Configure("false", "true", "100");
+        Assert.True(Plays(PowerLoop));
+        Configure("true", "true", "100");
+        Assert.False(Plays(PowerLoop));
     }
 
     [Fact]
@@ -102,6 +110,8 @@ public class PluginTests
         Assert.Equal(0.4f, AkSoundEnginePINVOKE.Volumes[(player.ID, listenerId)]);
 
         Configure("true", "false", "250");
+        Assert.Equal(1f, AkSoundEnginePINVOKE.Volumes[(player.ID, listenerId)]);
+        Configure("false", "false", "40");
         Assert.Equal(1f, AkSoundEnginePINVOKE.Volumes[(player.ID, listenerId)]);
 
         // While muted the volume is ignored, and said so once.
