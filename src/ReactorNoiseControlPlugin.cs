@@ -115,9 +115,9 @@ namespace ReactorNoiseControl
     [HarmonyPatch(typeof(CellSound), "Post", new Type[] { typeof(uint) })]
     static class CellSoundPostUInt
     {
-        // Priority 800 runs this prefix ahead of normally prioritised prefixes, and returning
+        // Priority.First runs this prefix ahead of normally prioritised prefixes, and returning
         // false skips the original Post so the event never reaches Wwise.
-        [HarmonyPriority(800), HarmonyPrefix]
+        [HarmonyPriority(Priority.First), HarmonyPrefix]
         static bool Prefix(uint eventID)
         {
             return !ReactorNoiseControlState.ShouldIntercept(eventID);
@@ -127,14 +127,14 @@ namespace ReactorNoiseControl
     [HarmonyPatch(typeof(CellSound), "Post", new Type[] { typeof(uint), typeof(Vector3) })]
     static class CellSoundPostUIntVector
     {
-        [HarmonyPriority(800), HarmonyPrefix]
+        [HarmonyPriority(Priority.First), HarmonyPrefix]
         static bool Prefix(uint eventID) { return !ReactorNoiseControlState.ShouldIntercept(eventID); }
     }
 
     [HarmonyPatch(typeof(CellSoundPlayer), "Post", new Type[] { typeof(uint), typeof(Vector3) })]
     static class PlayerPostUIntVector
     {
-        [HarmonyPriority(800), HarmonyPrefix]
+        [HarmonyPriority(Priority.First), HarmonyPrefix]
         static bool Prefix(uint eventID) { return !ReactorNoiseControlState.ShouldIntercept(eventID); }
 
         // The postfix runs even when the prefix skipped the original, so a blocked loop post still
@@ -146,7 +146,7 @@ namespace ReactorNoiseControl
     [HarmonyPatch(typeof(CellSoundPlayer), "Post", new Type[] { typeof(uint), typeof(bool) })]
     static class PlayerPostUIntBool
     {
-        [HarmonyPriority(800), HarmonyPrefix]
+        [HarmonyPriority(Priority.First), HarmonyPrefix]
         static bool Prefix(uint eventID) { return !ReactorNoiseControlState.ShouldIntercept(eventID); }
 
         [HarmonyPostfix]
