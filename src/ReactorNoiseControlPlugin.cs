@@ -176,13 +176,11 @@ namespace ReactorNoiseControl
                 if (mute && !m_lastMute)
                 {
                     ReactorNoiseControlState.StopTrackedPlayers();
-                    var msg = "intercept mute ON";
-                    ReactorNoiseControlPlugin.LogSource.LogInfo("[ReactorNoiseControl] " + msg);
+                    ReactorNoiseControlPlugin.LogSource.LogInfo("[ReactorNoiseControl] intercept mute ON");
                 }
                 if (!mute && m_lastMute)
                 {
-                    var msg = "intercept mute OFF";
-                    ReactorNoiseControlPlugin.LogSource.LogInfo("[ReactorNoiseControl] " + msg);
+                    ReactorNoiseControlPlugin.LogSource.LogInfo("[ReactorNoiseControl] intercept mute OFF");
                 }
                 m_lastMute = mute;
                 // Listener lookup uses FindObjectsOfType, which is costly, so it runs every 2
@@ -234,8 +232,7 @@ namespace ReactorNoiseControl
                 {
                     m_lastConfigWrite = writeTime;
                     ReactorNoiseControlPlugin.ConfigFile.Reload();
-                    var msg = "config reloaded";
-                    ReactorNoiseControlPlugin.LogSource.LogInfo("[ReactorNoiseControl] " + msg);
+                    ReactorNoiseControlPlugin.LogSource.LogInfo("[ReactorNoiseControl] config reloaded");
                 }
             }
             catch (Exception ex) { ReactorNoiseControlPlugin.LogSource.LogWarning("[ReactorNoiseControl] config reload failed: " + ex.Message); }
