@@ -40,9 +40,9 @@ namespace ReactorNoiseControl
                 go.hideFlags = HideFlags.HideAndDontSave;
                 UnityEngine.Object.DontDestroyOnLoad(go);
                 go.AddComponent<ReactorNoiseControlBehaviour>();
-                LogSource.LogInfo("[ReactorNoiseControl] loaded v0.1");
+                LogSource.LogInfo(ModTag + " loaded v0.1");
             }
-            catch (Exception ex) { LogSource.LogError("[ReactorNoiseControl] init failed: " + ex); }
+            catch (Exception ex) { LogSource.LogError(ModTag + " init failed: " + ex); }
         }
     }
 
@@ -176,11 +176,11 @@ namespace ReactorNoiseControl
                 if (mute && !m_lastMute)
                 {
                     ReactorNoiseControlState.StopTrackedPlayers();
-                    ReactorNoiseControlPlugin.LogSource.LogInfo("[ReactorNoiseControl] intercept mute ON");
+                    ReactorNoiseControlPlugin.LogSource.LogInfo(ReactorNoiseControlPlugin.ModTag + " intercept mute ON");
                 }
                 if (!mute && m_lastMute)
                 {
-                    ReactorNoiseControlPlugin.LogSource.LogInfo("[ReactorNoiseControl] intercept mute OFF");
+                    ReactorNoiseControlPlugin.LogSource.LogInfo(ReactorNoiseControlPlugin.ModTag + " intercept mute OFF");
                 }
                 m_lastMute = mute;
                 // Listener lookup uses FindObjectsOfType, which is costly, so it runs every 2
@@ -200,7 +200,7 @@ namespace ReactorNoiseControl
                     if (mute && percent != 100 && !m_warnedIgnoredVolume)
                     {
                         m_warnedIgnoredVolume = true;
-                        ReactorNoiseControlPlugin.LogSource.LogWarning("[ReactorNoiseControl] TotalVolume is ignored while InterceptMute=true; set InterceptMute=false first.");
+                        ReactorNoiseControlPlugin.LogSource.LogWarning(ReactorNoiseControlPlugin.ModTag + " TotalVolume is ignored while InterceptMute=true; set InterceptMute=false first.");
                     }
                     if (!mute) m_warnedIgnoredVolume = false;
                     // Reapplied only on a change of percent, listener or tracked players, not every 0.2 seconds;
@@ -215,7 +215,7 @@ namespace ReactorNoiseControl
                     }
                 }
             }
-            catch (Exception ex) { ReactorNoiseControlPlugin.LogSource.LogError("[ReactorNoiseControl] update failed: " + ex.Message); }
+            catch (Exception ex) { ReactorNoiseControlPlugin.LogSource.LogError(ReactorNoiseControlPlugin.ModTag + " update failed: " + ex.Message); }
         }
 
         void CheckConfigReload()
@@ -232,10 +232,10 @@ namespace ReactorNoiseControl
                 {
                     m_lastConfigWrite = writeTime;
                     ReactorNoiseControlPlugin.ConfigFile.Reload();
-                    ReactorNoiseControlPlugin.LogSource.LogInfo("[ReactorNoiseControl] config reloaded");
+                    ReactorNoiseControlPlugin.LogSource.LogInfo(ReactorNoiseControlPlugin.ModTag + " config reloaded");
                 }
             }
-            catch (Exception ex) { ReactorNoiseControlPlugin.LogSource.LogWarning("[ReactorNoiseControl] config reload failed: " + ex.Message); }
+            catch (Exception ex) { ReactorNoiseControlPlugin.LogSource.LogWarning(ReactorNoiseControlPlugin.ModTag + " config reload failed: " + ex.Message); }
         }
 
         void RefreshListener()
